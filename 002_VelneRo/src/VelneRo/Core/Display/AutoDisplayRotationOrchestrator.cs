@@ -97,7 +97,7 @@ namespace VelneRo.Core.Display
                         nameof(AutoDisplayRotationOrchestrator) + "." + nameof(RunAsync),
                         "Unexpected error in the auto-rotation background loop.",
                         ex,
-                        alertUser: false);
+                        writeToEventLog: false);
                 }
 
                 try

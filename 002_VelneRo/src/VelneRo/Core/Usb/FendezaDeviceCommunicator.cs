@@ -157,7 +157,7 @@ public static partial class FendezaDeviceCommunicator
                 $"{nameof(FendezaDeviceCommunicator)}.{nameof(ApplySensorLedSettingsAsync)}",
                 $"Failed to apply LED settings. serial={serialNumber}",
                 ex,
-                showDialog: false);
+                writeToEventLog: false);
             return false;
         }
     }
