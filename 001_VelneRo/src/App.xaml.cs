@@ -90,7 +90,7 @@ public partial class App : Application
 
     private void OnUnhandledException(object sender, Microsoft.UI.Xaml.UnhandledExceptionEventArgs e)
     {
-        AppDiagnostics.LogUnhandledException("App.UnhandledException", e.Exception);
+        AppDiagnostics.LogUnhandledException("App.UnhandledException", e.Exception, isTerminating: false);
     }
 
     private Task EnsureShellReadyAsync()
@@ -263,7 +263,7 @@ public partial class App : Application
     {
         UpdateCheckResult result = await _updateCheckService.CheckForUpdatesAsync();
 
-        if (result.Status != UpdateCheckStatus.UpdateAvailable)
+        if (result.Status != UpdateCheckStatus.Available)
         {
             return;
         }

@@ -6,6 +6,7 @@ using Microsoft.Windows.ApplicationModel.Resources;
 using System;
 using System.Globalization;
 using Windows.UI;
+using VelneRo.Services;
 
 namespace VelneRo.Views;
 

@@ -37,7 +37,7 @@ namespace Microsoft.Windows.ApplicationModel.DynamicDependency.BootstrapCS
         {
             // If the Windows App SDK runtime cannot be bootstrapped, the process exits with the
             // failing HRESULT as its exit code, before any WinUI type is touched.
-            if (!Bootstrap.TryInitialize((UInt32)65544, "", new Bootstrap.PackageVersion(2251802953406742528), Options, out int hresult))
+            if (!Bootstrap.TryInitialize((UInt32)65544, "", new PackageVersion(2251802953406742528), Options, out int hresult))
             {
                 Environment.Exit(hresult);
             }
