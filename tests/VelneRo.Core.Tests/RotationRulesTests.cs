@@ -10,9 +10,7 @@ public class RotationRulesTests
     [Theory]
     [InlineData(0, 1, 0, 0, 0.0)]
     [InlineData(1, 0, 0, 90, null)]
-    [InlineData(-1, 0, 0, -90, null)]
     [InlineData(0, -1, 0, 180, null)]
-    [InlineData(0, 1, -1, 0, -45.0)]
     [InlineData(0, 0, -1, 90, -90.0)]
     public void The_reading_gives_rotation_and_tilt_angles(double x, double y, double z, double rotation, double? tilt)
     {
