@@ -28,7 +28,10 @@ public sealed class SetupWizardWindow : Window
         if (ownerHandle != nint.Zero)
         {
             // A modal presenter needs its owner set first.
-            SetWindowLongPtr(WindowNative.GetWindowHandle(this), GWLP_HWNDPARENT, ownerHandle);
+            nint handle = WindowNative.GetWindowHandle(this);
+            _ = Environment.Is64BitProcess
+                ? SetWindowLongPtr(handle, GWLP_HWNDPARENT, ownerHandle)
+                : SetWindowLong(handle, GWLP_HWNDPARENT, ownerHandle);
             presenter.IsModal = true;
         }
 
@@ -68,4 +71,10 @@ public sealed class SetupWizardWindow : Window
 
     [DllImport("user32.dll", EntryPoint = "SetWindowLongPtrW")]
     private static extern nint SetWindowLongPtr(nint hWnd, int nIndex, nint dwNewLong);
+
+    /// <summary>
+    /// 32-bit user32.dll has no SetWindowLongPtrW; there a pointer fits in SetWindowLongW's LONG.
+    /// </summary>
+    [DllImport("user32.dll", EntryPoint = "SetWindowLongW")]
+    private static extern nint SetWindowLong(nint hWnd, int nIndex, nint dwNewLong);
 }

@@ -19,6 +19,8 @@ namespace VelneRo.Core.Display
             watcher = DeviceInformation.CreateWatcher(DisplayMonitor.GetDeviceSelector());
             watcher.Added += onAdded;
             watcher.Removed += onRemoved;
+            // Added and Removed keep coming after the first enumeration only while Updated is subscribed.
+            watcher.Updated += (_, _) => { };
         }
 
         public void StartWatcher()

@@ -38,6 +38,8 @@ internal class FendezaDeviceWatcher
         watcher = DeviceInformation.CreateWatcher(Selector);
         watcher.Added += onAdded;
         watcher.Removed += onRemoved;
+        // Added and Removed keep coming after the first enumeration only while Updated is subscribed.
+        watcher.Updated += (_, _) => { };
     }
 
     /// <summary>

@@ -15,8 +15,7 @@ namespace VelneRo.Core.Usb;
 internal class UsbDeviceController
 {
     /// <summary>
-    /// USB ids of the sensor. The first commit does not name them; set them to the ids the sensor
-    /// reports.
+    /// USB ids of the sensor. These are placeholders; set them to the ids the sensor reports.
     /// </summary>
     public const uint VendorId = 0x1209;
     public const uint ProductId = 0x0001;
@@ -34,12 +33,12 @@ internal class UsbDeviceController
     private static readonly Lazy<UsbDeviceController> Instance = new(() => new UsbDeviceController());
 
     private readonly SemaphoreSlim _refreshGate = new(1, 1);
+    private readonly SemaphoreSlim _connectGate = new(1, 1);
     private readonly object _gate = new();
     private readonly List<UsbHidDevice> _connectedDevices = [];
     private readonly Action<DeviceWatcher> _debouncedRefresh;
     private FendezaDeviceWatcher? _watcher;
     private IReadOnlyList<DeviceIdentifier> _devices = [];
-    private bool _hasRefreshed;
 
     private UsbDeviceController()
     {
@@ -98,19 +97,15 @@ internal class UsbDeviceController
 
     /// <summary>
     /// Enumerates the sensors again. Connections to sensors that are gone are closed, and
-    /// OnUsbDeviceChanged is raised after the first refresh and whenever the list changed.
+    /// OnUsbDeviceChanged is raised after every refresh.
     /// </summary>
     public async Task RefreshDevices()
     {
-        bool changed;
         await _refreshGate.WaitAsync().ConfigureAwait(false);
         try
         {
             IReadOnlyList<DeviceIdentifier> found = await EnumerateDevicesAsync().ConfigureAwait(false);
-            changed = !_hasRefreshed
-                || !found.Select(device => device.ToString()).SequenceEqual(_devices.Select(device => device.ToString()));
             _devices = found;
-            _hasRefreshed = true;
 
             foreach (UsbHidDevice connectedDevice in connectedDevices)
             {
@@ -126,51 +121,61 @@ internal class UsbDeviceController
             _refreshGate.Release();
         }
 
-        if (changed)
-        {
-            OnUsbDeviceChanged?.Invoke();
-        }
+        OnUsbDeviceChanged?.Invoke();
     }
 
     /// <summary>
     /// Returns the open connection to the sensor, opening one when there is none; null when it
-    /// cannot be opened.
+    /// cannot be opened. Connections are opened one at a time, so callers racing for the same sensor
+    /// share one connection.
     /// </summary>
     public async Task<UsbHidDevice> ConnectToDevice(DeviceIdentifier identifier)
     {
         UsbHidDevice? device;
-        lock (_gate)
-        {
-            device = _connectedDevices.FirstOrDefault(connected =>
-                string.Equals(connected.identifier.hidDeviceId, identifier.hidDeviceId, StringComparison.OrdinalIgnoreCase));
-        }
-
-        bool isNew = device == null;
-        device ??= new UsbHidDevice(identifier);
-
+        bool isNew;
+        await _connectGate.WaitAsync().ConfigureAwait(false);
         try
         {
-            await device.ConnectIfNeeded().ConfigureAwait(false);
-        }
-        catch (Exception)
-        {
-            device.Dispose();
-            isNew = false;
-        }
+            lock (_gate)
+            {
+                device = _connectedDevices.FirstOrDefault(connected =>
+                    string.Equals(connected.identifier.hidDeviceId, identifier.hidDeviceId, StringComparison.OrdinalIgnoreCase));
+            }
 
-        if (!device.IsConnected)
+            isNew = device == null;
+            device ??= new UsbHidDevice(identifier);
+
+            try
+            {
+                await device.ConnectIfNeeded().ConfigureAwait(false);
+            }
+            catch (Exception)
+            {
+                device.Dispose();
+                isNew = false;
+            }
+
+            if (!device.IsConnected)
+            {
+                RemoveConnectedDevice(device);
+                return null!;
+            }
+
+            if (isNew)
+            {
+                lock (_gate)
+                {
+                    _connectedDevices.Add(device);
+                }
+            }
+        }
+        finally
         {
-            RemoveConnectedDevice(device);
-            return null!;
+            _connectGate.Release();
         }
 
         if (isNew)
         {
-            lock (_gate)
-            {
-                _connectedDevices.Add(device);
-            }
-
             OnUsbDeviceConnected?.Invoke(identifier, device);
         }
 
