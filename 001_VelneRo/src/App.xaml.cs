@@ -261,14 +261,21 @@ public partial class App : Application
 
     private async Task CheckForUpdatesAsync()
     {
-        UpdateCheckResult result = await _updateCheckService.CheckForUpdatesAsync();
-
-        if (result.Status != UpdateCheckStatus.Available)
+        try
         {
-            return;
-        }
+            UpdateCheckResult result = await _updateCheckService.CheckForUpdatesAsync();
 
-        await ShowUpdateAvailableDialogAsync();
+            if (result.Status != UpdateCheckStatus.Available)
+            {
+                return;
+            }
+
+            await ShowUpdateAvailableDialogAsync();
+        }
+        catch (Exception ex)
+        {
+            AppDiagnostics.LogError("App.CheckForUpdatesAsync", "Failed to check for updates or show the update dialog.", ex);
+        }
     }
 
     private async Task ShowUpdateAvailableDialogAsync()

@@ -38,6 +38,14 @@ public class FendezaCoreTests
     }
 
     [Fact]
+    public void A_sensor_identifier_without_a_serial_matches_no_other()
+    {
+        var withoutSerial = new DeviceIdentifier { hidDeviceId = "hid" };
+        Assert.False(withoutSerial.Equals(new DeviceIdentifier { serialNumber = "SN1" }));
+        Assert.True(new DeviceIdentifier { serialNumber = "SN1" }.Equals(new DeviceIdentifier { serialNumber = "SN1", hidDeviceId = "other" }));
+    }
+
+    [Fact]
     public async Task Led_settings_with_a_colour_that_does_not_parse_are_not_sent()
     {
         Assert.False(await FendezaDeviceCommunicator.ApplySensorLedSettingsAsync("SN1", new LedSettings(true, "#12345G", 50)));

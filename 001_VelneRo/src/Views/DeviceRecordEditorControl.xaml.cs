@@ -84,9 +84,10 @@ public sealed partial class DeviceRecordEditorControl : UserControl
 			return;
 		}
 
-		// The reload selects and shows the first record. The form is then reset to a blank
-		// new-record state, while the list selection stays on that first item.
+		// The reload selects the first record. The selection is then cleared and the form reset
+		// to a blank new-record state, as New does, so list and form agree.
 		await ReloadAsync();
+		DeviceListView.SelectedItem = null;
 		ApplyFormState(CreateDefaultFormState());
 		ShowStatus(GetString("DeviceEditorTab_Status_DeleteSucceeded"), InfoBarSeverity.Success);
 	}

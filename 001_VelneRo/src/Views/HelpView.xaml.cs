@@ -1,3 +1,4 @@
+using VelneRo.Core.Diagnostics;
 using VelneRo.Services;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
@@ -58,7 +59,7 @@ public sealed partial class HelpView : Page
     private async void OnCheckForUpdatesClick(object sender, RoutedEventArgs e)
     {
         // The flag and the disabled button together keep the check from running twice; both are
-        // restored in finally, even if the service throws.
+        // restored in finally. A failing check or dialog is logged, not rethrown.
         if (_isUpdateCheckInProgress)
         {
             return;
@@ -84,6 +85,10 @@ public sealed partial class HelpView : Page
                     ShowToastAsync(GetString("HelpView_UpdateCheck_FailedToast"));
                     break;
             }
+        }
+        catch (Exception ex)
+        {
+            AppDiagnostics.LogError("HelpView.OnCheckForUpdatesClick", "Failed to check for updates or show the update dialog.", ex);
         }
         finally
         {

@@ -456,8 +456,8 @@ public sealed partial class SetupWizardView : Page
     private async void OnDeviceConnectionTimerTick(object sender, object e)
     {
         // While busy, the capture and save paths run their own connection checks. Skipping the
-        // tick avoids a second disconnect dialog racing with them.
-        if (_isBusy || _isDisconnectDialogOpen || _closeRequested || string.IsNullOrWhiteSpace(_serialNumber))
+        // tick avoids a second disconnect dialog racing with them, or opening on the abort dialog.
+        if (_isBusy || _isAbortDialogOpen || _isDisconnectDialogOpen || _closeRequested || string.IsNullOrWhiteSpace(_serialNumber))
         {
             return;
         }

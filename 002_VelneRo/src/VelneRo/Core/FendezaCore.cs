@@ -63,6 +63,7 @@ namespace VelneRo.Core
 
         }
         private readonly System.Threading.Lock _usbSyncGate = new();
+        private static readonly System.Threading.SemaphoreSlim DisplayReconcileGate = new(1, 1);
         private HashSet<string> _knownConnectedSerials =
             new(StringComparer.OrdinalIgnoreCase);
 
@@ -80,18 +81,20 @@ namespace VelneRo.Core
         }
 
         /// <summary>
-        /// The context is disposed when the getter returns, before the returned task has finished,
-        /// so the query can run against a disposed context.
+        /// The context is disposed only once the returned query has finished.
         /// </summary>
         public static Task<List<DetectedMonitor>> Monitors
         {
             get
             {
-                using (var context = new FendezaAppContext())
+                return LoadAsync();
+
+                static async Task<List<DetectedMonitor>> LoadAsync()
                 {
+                    using (var context = new FendezaAppContext())
                     {
-                        return context.DetectedMonitors.ToListAsync();
-                    };
+                        return await context.DetectedMonitors.ToListAsync();
+                    }
                 }
             }
 
@@ -100,11 +103,14 @@ namespace VelneRo.Core
         {
             get
             {
-                using (var context = new FendezaAppContext())
+                return LoadAsync();
+
+                static async Task<List<FendezaDevice>> LoadAsync()
                 {
+                    using (var context = new FendezaAppContext())
                     {
-                        return context.FendezaDevices.ToListAsync();
-                    };
+                        return await context.FendezaDevices.ToListAsync();
+                    }
                 }
             }
         }
@@ -566,87 +572,97 @@ namespace VelneRo.Core
         /// </summary>
         private static async Task<bool> ReconcileDisplayRecordsAsync()
         {
-            using (FendezaAppContext context = new FendezaAppContext())
+            // One reconcile runs at a time, so the startup run and the watcher's events never insert
+            // the same new monitor twice.
+            await DisplayReconcileGate.WaitAsync();
+            try
             {
-                List<DetectedMonitor> monitors = await context.DetectedMonitors.ToListAsync();
-                // ToDictionary throws if two stored ids differ only by case, since the key
-                // comparer ignores case.
-                Dictionary<string, DetectedMonitor> monitorsById = monitors.ToDictionary(monitor => monitor.Id, StringComparer.OrdinalIgnoreCase);
-                HashSet<string> observedMonitorIds = new(StringComparer.OrdinalIgnoreCase);
-                bool changed = false;
-
-                foreach (PrettyDisplayDevice display in DisplayCommunicator.GetMonitorDevice())
+                using (FendezaAppContext context = new FendezaAppContext())
                 {
-                    string? monitorId = NormalizeRecordId(display?.Id);
-                    // observedMonitorIds.Add also drops a repeated id in the same enumeration, so
-                    // the first entry for an id wins.
-                    if (monitorId is null || !observedMonitorIds.Add(monitorId))
-                    {
-                        continue;
-                    }
+                    List<DetectedMonitor> monitors = await context.DetectedMonitors.ToListAsync();
+                    // ToDictionary throws if two stored ids differ only by case, since the key
+                    // comparer ignores case.
+                    Dictionary<string, DetectedMonitor> monitorsById = monitors.ToDictionary(monitor => monitor.Id, StringComparer.OrdinalIgnoreCase);
+                    HashSet<string> observedMonitorIds = new(StringComparer.OrdinalIgnoreCase);
+                    bool changed = false;
 
-                    // If the friendly name is blank, the id itself is used as the name.
-                    string monitorName = NormalizeDisplayName(DisplayRotationService.GetFriendlyName(display)) ?? monitorId;
-                    DisplayOrientation orientation = ToDisplayOrientation(display.Orientation);
-
-                    if (!monitorsById.TryGetValue(monitorId, out DetectedMonitor? existingMonitor))
+                    foreach (PrettyDisplayDevice display in DisplayCommunicator.GetMonitorDevice())
                     {
-                        context.DetectedMonitors.Add(new DetectedMonitor
+                        string? monitorId = NormalizeRecordId(display?.Id);
+                        // observedMonitorIds.Add also drops a repeated id in the same enumeration, so
+                        // the first entry for an id wins.
+                        if (monitorId is null || !observedMonitorIds.Add(monitorId))
                         {
-                            Id = monitorId,
-                            Name = monitorName,
-                            ResolutionX = display.ResolutionX,
-                            ResolutionY = display.ResolutionY,
-                            CurrentOrientation = orientation,
-                            IsConnected = true,
-                            IsInternal = display.IsInternal
-                        });
-                        changed = true;
-                        continue;
+                            continue;
+                        }
+
+                        // If the friendly name is blank, the id itself is used as the name.
+                        string monitorName = NormalizeDisplayName(DisplayRotationService.GetFriendlyName(display)) ?? monitorId;
+                        DisplayOrientation orientation = ToDisplayOrientation(display.Orientation);
+
+                        if (!monitorsById.TryGetValue(monitorId, out DetectedMonitor? existingMonitor))
+                        {
+                            context.DetectedMonitors.Add(new DetectedMonitor
+                            {
+                                Id = monitorId,
+                                Name = monitorName,
+                                ResolutionX = display.ResolutionX,
+                                ResolutionY = display.ResolutionY,
+                                CurrentOrientation = orientation,
+                                IsConnected = true,
+                                IsInternal = display.IsInternal
+                            });
+                            changed = true;
+                            continue;
+                        }
+
+                        // Fields are compared first so that an unchanged monitor leaves changed false,
+                        // which avoids a save and a DisplayRecordsChanged event.
+                        if (!string.Equals(existingMonitor.Name, monitorName, StringComparison.Ordinal)
+                            || existingMonitor.ResolutionX != display.ResolutionX
+                            || existingMonitor.ResolutionY != display.ResolutionY
+                            || existingMonitor.CurrentOrientation != orientation
+                            || existingMonitor.IsInternal != display.IsInternal
+                            || !existingMonitor.IsConnected)
+                        {
+                            existingMonitor.Name = monitorName;
+                            existingMonitor.ResolutionX = display.ResolutionX;
+                            existingMonitor.ResolutionY = display.ResolutionY;
+                            existingMonitor.CurrentOrientation = orientation;
+                            existingMonitor.IsInternal = display.IsInternal;
+                            existingMonitor.IsConnected = true;
+                            changed = true;
+                        }
                     }
 
-                    // Fields are compared first so that an unchanged monitor leaves changed false,
-                    // which avoids a save and a DisplayRecordsChanged event.
-                    if (!string.Equals(existingMonitor.Name, monitorName, StringComparison.Ordinal)
-                        || existingMonitor.ResolutionX != display.ResolutionX
-                        || existingMonitor.ResolutionY != display.ResolutionY
-                        || existingMonitor.CurrentOrientation != orientation
-                        || existingMonitor.IsInternal != display.IsInternal
-                        || !existingMonitor.IsConnected)
+                    // This pass uses the list loaded at the start, so monitors inserted above are
+                    // never turned off here.
+                    foreach (DetectedMonitor monitor in monitors)
                     {
-                        existingMonitor.Name = monitorName;
-                        existingMonitor.ResolutionX = display.ResolutionX;
-                        existingMonitor.ResolutionY = display.ResolutionY;
-                        existingMonitor.CurrentOrientation = orientation;
-                        existingMonitor.IsInternal = display.IsInternal;
-                        existingMonitor.IsConnected = true;
-                        changed = true;
-                    }
-                }
+                        if (observedMonitorIds.Contains(monitor.Id))
+                        {
+                            continue;
+                        }
 
-                // This pass uses the list loaded at the start, so monitors inserted above are
-                // never turned off here.
-                foreach (DetectedMonitor monitor in monitors)
-                {
-                    if (observedMonitorIds.Contains(monitor.Id))
+                        if (monitor.IsConnected)
+                        {
+                            monitor.IsConnected = false;
+                            changed = true;
+                        }
+                    }
+
+                    if (!changed)
                     {
-                        continue;
+                        return false;
                     }
 
-                    if (monitor.IsConnected)
-                    {
-                        monitor.IsConnected = false;
-                        changed = true;
-                    }
+                    await context.SaveChangesAsync();
+                    return true;
                 }
-
-                if (!changed)
-                {
-                    return false;
-                }
-
-                await context.SaveChangesAsync();
-                return true;
+            }
+            finally
+            {
+                DisplayReconcileGate.Release();
             }
         }
         private async Task<bool> UpdateDeviceRecordAsync(Func<Task<bool>> updateAction)

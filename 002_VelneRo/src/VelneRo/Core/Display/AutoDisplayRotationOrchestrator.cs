@@ -41,6 +41,7 @@ namespace VelneRo.Core.Display
         private IReadOnlyDictionary<string, ConnectedDisplayInfo> _cachedDisplaysById =
             new Dictionary<string, ConnectedDisplayInfo>(StringComparer.OrdinalIgnoreCase);
         private bool _cacheDirty = true;
+        private int _cacheInvalidations;
         private DateTimeOffset _nextCacheRefreshAt = DateTimeOffset.MinValue;
         private CancellationTokenSource? _cancellation;
         private Task? _loopTask;
@@ -72,6 +73,7 @@ namespace VelneRo.Core.Display
             lock (_gate)
             {
                 _cacheDirty = true;
+                _cacheInvalidations++;
             }
         }
 
@@ -222,6 +224,13 @@ namespace VelneRo.Core.Display
                         null);
                 }
             }
+            catch (Exception ex)
+            {
+                AppDiagnostics.LogError(
+                    nameof(AutoDisplayRotationOrchestrator) + "." + nameof(RotateDisplayAsync),
+                    $"Display rotation request failed. display={displayId}, target={targetDegrees}",
+                    ex);
+            }
             finally
             {
                 // Cleared even when the rotation throws, so the display can be requested again.
@@ -299,6 +308,13 @@ namespace VelneRo.Core.Display
                     }
                 }
 
+                // An InvalidateCache during the fetch below leaves the cache dirty for the next tick.
+                int invalidations;
+                lock (_gate)
+                {
+                    invalidations = _cacheInvalidations;
+                }
+
                 IReadOnlyList<FendezaDevice> devices = await _deviceStore.GetDevicesSnapshotAsync().ConfigureAwait(false);
                 IReadOnlyDictionary<string, ConnectedDisplayInfo> displaysById =
                     BuildConnectedDisplayLookup(DisplayRotationService.GetConnectedDisplays());
@@ -308,7 +324,7 @@ namespace VelneRo.Core.Display
                     _cachedDevices = devices;
                     _cachedDisplaysById = displaysById;
                     _cacheLoaded = true;
-                    _cacheDirty = false;
+                    _cacheDirty = _cacheInvalidations != invalidations;
                     _nextCacheRefreshAt = now + CacheRefreshInterval;
                     return (_cachedDevices, _cachedDisplaysById);
                 }

@@ -29,12 +29,12 @@ internal struct DeviceIdentifier
             return false;
         }
         var other = (DeviceIdentifier) obj;
-        // Throws if serialNumber is null, so two identifiers match only when both carry a serial.
-        return serialNumber.Equals(other.serialNumber);
+        // Two identifiers match only when both carry the same serial; one without a serial matches none.
+        return serialNumber != null && serialNumber.Equals(other.serialNumber);
     }
 
     public override int GetHashCode()
     {
-        return serialNumber.GetHashCode();
+        return serialNumber?.GetHashCode() ?? 0;
     }
 }

@@ -43,11 +43,15 @@ internal class FendezaDeviceWatcher
     }
 
     /// <summary>
-    /// Stops the watcher when the object is finalized, in case StopWatcher was never called.
+    /// Stops the watcher when the object is finalized, in case StopWatcher was never called. A
+    /// watcher that was never started or is already stopped is left alone, since Stop would throw.
     /// </summary>
     ~FendezaDeviceWatcher()
     {
-        watcher.Stop();
+        if (watcher.Status is DeviceWatcherStatus.Started or DeviceWatcherStatus.EnumerationCompleted)
+        {
+            watcher.Stop();
+        }
     }
 
     public void StartWatcher()

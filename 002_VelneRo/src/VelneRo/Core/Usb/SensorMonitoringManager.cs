@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using VelneRo.Core.Diagnostics;
 
 namespace VelneRo.Core.Usb {
     internal sealed class SensorMonitoringManager {
@@ -150,15 +151,25 @@ namespace VelneRo.Core.Usb {
         }
 
         /// <summary>
-        /// async void is used because this is an event handler. Exceptions thrown here are not
-        /// observed by the controller.
+        /// async void is used because this is an event handler. The controller does not observe
+        /// exceptions thrown here, so they are logged instead of escaping.
         /// </summary>
         private async void OnUsbDeviceChanged() {
-            await SyncAttachedDevicesAsync();
+            try {
+                await SyncAttachedDevicesAsync();
+            }
+            catch (Exception ex) {
+                AppDiagnostics.LogError(nameof(SensorMonitoringManager) + "." + nameof(OnUsbDeviceChanged), "Failed to sync the attached sensors.", ex);
+            }
         }
 
         private async void OnUsbDeviceConnected(DeviceIdentifier identifier, UsbHidDevice device) {
-            await AttachIfNeededAsync(identifier, device, "connect notification");
+            try {
+                await AttachIfNeededAsync(identifier, device, "connect notification");
+            }
+            catch (Exception ex) {
+                AppDiagnostics.LogError(nameof(SensorMonitoringManager) + "." + nameof(OnUsbDeviceConnected), "Failed to attach a connected sensor. " + identifier, ex);
+            }
         }
 
         private async Task SyncAttachedDevicesAsync() {
@@ -296,8 +307,8 @@ namespace VelneRo.Core.Usb {
                 }
             }
 
-            // Unsubscription happens outside the lock, so the device's event code is never run
-            // while _gate is held.
+            // Unsubscription happens outside this method's lock. It runs no device event code, so
+            // AttachIfNeededAsync may still hold _gate around it.
             if (device != null && handler != null) {
                 device.OnAccelEvent -= handler;
             }
@@ -315,20 +326,22 @@ namespace VelneRo.Core.Usb {
                 }
             }
 
+            // The check, Detach and Attach run under one hold of _gate, so a connect notification
+            // and a device sync attaching the same serial at once cannot both subscribe.
             UsbHidDevice? attached = null;
             lock (_gate) {
                 _attachedDevices.TryGetValue(identifier.serialNumber, out attached);
-            }
 
-            if (!ShouldAttachConnectedDevice(attached != null, ReferenceEquals(attached, device), device.HasAccelSubscribers)) {
-                return;
-            }
+                if (!ShouldAttachConnectedDevice(attached != null, ReferenceEquals(attached, device), device.HasAccelSubscribers)) {
+                    return;
+                }
 
-            if (attached != null) {
-                Detach(identifier.serialNumber);
-            }
+                if (attached != null) {
+                    Detach(identifier.serialNumber);
+                }
 
-            Attach(identifier.serialNumber, device);
+                Attach(identifier.serialNumber, device);
+            }
         }
 
         private double? ComputeRotationDegrees(string serialNumber, double accelX, double accelY, double accelZ) {
