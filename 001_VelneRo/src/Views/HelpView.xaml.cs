@@ -59,7 +59,7 @@ public sealed partial class HelpView : Page
     private async void OnCheckForUpdatesClick(object sender, RoutedEventArgs e)
     {
         // The flag and the disabled button together keep the check from running twice; both are
-        // restored in finally. A failing check or dialog is logged, not rethrown.
+        // restored in finally, even if the service throws.
         if (_isUpdateCheckInProgress)
         {
             return;
