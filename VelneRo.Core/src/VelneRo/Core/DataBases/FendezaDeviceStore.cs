@@ -46,8 +46,8 @@ public sealed partial class FendezaDeviceStore
     /// </summary>
     public async Task<IReadOnlyList<FendezaDevice>> GetDevicesSnapshotAsync()
     {
-        using var conn = _contextFactory();
-        var devices = await conn.FendezaDevices
+        using var context = _contextFactory();
+        var devices = await context.FendezaDevices
             .AsNoTracking()
             .ToListAsync();
 
@@ -75,10 +75,10 @@ public sealed partial class FendezaDeviceStore
             return false;
         }
 
-        using var conn = _contextFactory();
+        using var context = _contextFactory();
         // All rows are loaded so that matching by id and by serial uses ordinal comparison in
         // memory.
-        var devices = await conn.FendezaDevices.ToListAsync();
+        var devices = await context.FendezaDevices.ToListAsync();
         var target = devices.FirstOrDefault(device => string.Equals(device.Id, normalizedId, StringComparison.Ordinal));
         var isExistingById = target is not null;
 
@@ -93,7 +93,7 @@ public sealed partial class FendezaDeviceStore
         if (target is null)
         {
             target = new FendezaDevice { Id = normalizedId };
-            conn.FendezaDevices.Add(target);
+            context.FendezaDevices.Add(target);
         }
         else
         {
@@ -107,7 +107,7 @@ public sealed partial class FendezaDeviceStore
                 }
 
                 MergeDuplicateDeviceData(target, duplicate);
-                conn.FendezaDevices.Remove(duplicate);
+                context.FendezaDevices.Remove(duplicate);
             }
         }
 
@@ -121,7 +121,7 @@ public sealed partial class FendezaDeviceStore
         {
             // EF Core does not allow changing the key of a tracked entity, so the row is replaced
             // by a copy under the new id.
-            target = ReplaceTrackedDevice(conn, devices, target, normalizedId);
+            target = ReplaceTrackedDevice(context, devices, target, normalizedId);
         }
 
         // Every field is then overwritten from source, including nulls, except the Id.
@@ -145,7 +145,7 @@ public sealed partial class FendezaDeviceStore
         target.RotationM33 = source.RotationM33;
 
         // One save commits the insert, the merges, the deletions and the id swap together.
-        await conn.SaveChangesAsync();
+        await context.SaveChangesAsync();
         return true;
     }
 
@@ -154,8 +154,8 @@ public sealed partial class FendezaDeviceStore
     /// </summary>
     public async Task<bool> ReconcileConnectionSnapshotAsync(IReadOnlyDictionary<string, string> connectedDevicesById)
     {
-        using var conn = _contextFactory();
-        var devices = await conn.FendezaDevices.ToListAsync();
+        using var context = _contextFactory();
+        var devices = await context.FendezaDevices.ToListAsync();
         // Blank ids or serials are dropped. Ids differing only in case fold into one entry, and
         // the last serial listed for that id wins.
         var normalizedConnected = connectedDevicesById
@@ -197,7 +197,7 @@ public sealed partial class FendezaDeviceStore
                     IsConnected = true,
                     IsEnabled = true,
                 };
-                conn.FendezaDevices.Add(target);
+                context.FendezaDevices.Add(target);
                 devices.Add(target);
                 hasChanges = true;
                 continue;
@@ -213,7 +213,7 @@ public sealed partial class FendezaDeviceStore
                 }
 
                 MergeDuplicateDeviceData(target, duplicate);
-                conn.FendezaDevices.Remove(duplicate);
+                context.FendezaDevices.Remove(duplicate);
                 devices.Remove(duplicate);
                 hasChanges = true;
             }
@@ -222,7 +222,7 @@ public sealed partial class FendezaDeviceStore
             // other id, real or synthetic, is re-keyed. The key cannot be changed in place.
             if (!string.Equals(target.Id, connectedDevice.Key, StringComparison.Ordinal))
             {
-                target = ReplaceTrackedDevice(conn, devices, target, connectedDevice.Key);
+                target = ReplaceTrackedDevice(context, devices, target, connectedDevice.Key);
                 hasChanges = true;
             }
 
@@ -282,7 +282,7 @@ public sealed partial class FendezaDeviceStore
             return false;
         }
 
-        await conn.SaveChangesAsync();
+        await context.SaveChangesAsync();
         return true;
     }
 
@@ -297,8 +297,8 @@ public sealed partial class FendezaDeviceStore
             return false;
         }
 
-        using var conn = _contextFactory();
-        var target = await conn.FendezaDevices.FirstOrDefaultAsync(device => device.Id == normalizedId);
+        using var context = _contextFactory();
+        var target = await context.FendezaDevices.FirstOrDefaultAsync(device => device.Id == normalizedId);
         // A missing row counts as success, so deleting twice returns true both times. Only a blank
         // id returns false.
         if (target is null)
@@ -306,8 +306,8 @@ public sealed partial class FendezaDeviceStore
             return true;
         }
 
-        conn.FendezaDevices.Remove(target);
-        await conn.SaveChangesAsync();
+        context.FendezaDevices.Remove(target);
+        await context.SaveChangesAsync();
         return true;
     }
 
@@ -322,10 +322,10 @@ public sealed partial class FendezaDeviceStore
             return false;
         }
 
-        using var conn = _contextFactory();
+        using var context = _contextFactory();
         // FindBySerialAsync may mark duplicate rows for removal. The save below commits that along
         // with the new name.
-        var target = await FindBySerialAsync(conn, normalizedSerial);
+        var target = await FindBySerialAsync(context, normalizedSerial);
 
         // Setters create a placeholder-keyed, disconnected row when the serial is unknown, so
         // settings can be stored before the device is first seen.
@@ -338,11 +338,11 @@ public sealed partial class FendezaDeviceStore
                 SerialNumber = normalizedSerial,
                 IsConnected = false,
             };
-            conn.FendezaDevices.Add(target);
+            context.FendezaDevices.Add(target);
         }
 
         target.Name = (name ?? string.Empty).Trim();
-        await conn.SaveChangesAsync();
+        await context.SaveChangesAsync();
         return true;
     }
 
@@ -357,8 +357,8 @@ public sealed partial class FendezaDeviceStore
             return null;
         }
 
-        using var conn = _contextFactory();
-        var device = await FindBySerialAsync(conn, normalizedSerial);
+        using var context = _contextFactory();
+        var device = await FindBySerialAsync(context, normalizedSerial);
         // Returns null when there is no row, and may return an empty string when a row exists
         // without a name.
         return device?.Name;
@@ -375,8 +375,8 @@ public sealed partial class FendezaDeviceStore
             return false;
         }
 
-        using var conn = _contextFactory();
-        var target = await FindBySerialAsync(conn, normalizedSerial);
+        using var context = _contextFactory();
+        var target = await FindBySerialAsync(context, normalizedSerial);
 
         if (target is null)
         {
@@ -387,11 +387,11 @@ public sealed partial class FendezaDeviceStore
                 SerialNumber = normalizedSerial,
                 IsConnected = false,
             };
-            conn.FendezaDevices.Add(target);
+            context.FendezaDevices.Add(target);
         }
 
         target.SetRotationMatrix(rotationMatrix);
-        await conn.SaveChangesAsync();
+        await context.SaveChangesAsync();
         return true;
     }
 
@@ -406,8 +406,8 @@ public sealed partial class FendezaDeviceStore
             return false;
         }
 
-        using var conn = _contextFactory();
-        var target = await FindBySerialAsync(conn, normalizedSerial);
+        using var context = _contextFactory();
+        var target = await FindBySerialAsync(context, normalizedSerial);
 
         if (target is null)
         {
@@ -418,7 +418,7 @@ public sealed partial class FendezaDeviceStore
                 SerialNumber = normalizedSerial,
                 IsConnected = false,
             };
-            conn.FendezaDevices.Add(target);
+            context.FendezaDevices.Add(target);
         }
 
         var defaultLedSettings = LedSettings.Default;
@@ -435,7 +435,7 @@ public sealed partial class FendezaDeviceStore
         // Clearing the rotation matrix also removes its point in the duplicate score.
         target.ClearRotationMatrix();
 
-        await conn.SaveChangesAsync();
+        await context.SaveChangesAsync();
         return true;
     }
 
@@ -450,10 +450,10 @@ public sealed partial class FendezaDeviceStore
             return false;
         }
 
-        using var conn = _contextFactory();
+        using var context = _contextFactory();
         // Every row with this serial is deleted, whatever its id, including placeholder and debug
         // rows.
-        var devices = (await conn.FendezaDevices.ToListAsync())
+        var devices = (await context.FendezaDevices.ToListAsync())
             .Where(device => string.Equals(device.SerialNumber, normalizedSerial, StringComparison.Ordinal))
             .ToList();
 
@@ -462,8 +462,8 @@ public sealed partial class FendezaDeviceStore
             return true;
         }
 
-        conn.FendezaDevices.RemoveRange(devices);
-        await conn.SaveChangesAsync();
+        context.FendezaDevices.RemoveRange(devices);
+        await context.SaveChangesAsync();
         return true;
     }
 
@@ -478,8 +478,8 @@ public sealed partial class FendezaDeviceStore
             return false;
         }
 
-        using var conn = _contextFactory();
-        var target = await FindBySerialAsync(conn, normalizedSerial);
+        using var context = _contextFactory();
+        var target = await FindBySerialAsync(context, normalizedSerial);
 
         if (target is null)
         {
@@ -490,14 +490,14 @@ public sealed partial class FendezaDeviceStore
                 SerialNumber = normalizedSerial,
                 IsConnected = false,
             };
-            conn.FendezaDevices.Add(target);
+            context.FendezaDevices.Add(target);
         }
 
         var normalizedDisplayId = NormalizeDisplayId(associatedDisplayId);
         target.AssociatedDisplayId = normalizedDisplayId;
         // A display name is kept only alongside a display id. Clearing the id clears the name too.
         target.AssociatedDisplayName = normalizedDisplayId is null ? null : NormalizeDisplayName(associatedDisplayName);
-        await conn.SaveChangesAsync();
+        await context.SaveChangesAsync();
         return true;
     }
 
@@ -521,8 +521,8 @@ public sealed partial class FendezaDeviceStore
             return false;
         }
 
-        using var conn = _contextFactory();
-        var target = await FindBySerialAsync(conn, normalizedSerial);
+        using var context = _contextFactory();
+        var target = await FindBySerialAsync(context, normalizedSerial);
 
         if (target is null)
         {
@@ -533,11 +533,11 @@ public sealed partial class FendezaDeviceStore
                 SerialNumber = normalizedSerial,
                 IsConnected = false,
             };
-            conn.FendezaDevices.Add(target);
+            context.FendezaDevices.Add(target);
         }
 
         target.IsEnabled = isEnabled;
-        await conn.SaveChangesAsync();
+        await context.SaveChangesAsync();
         return true;
     }
 
@@ -552,8 +552,8 @@ public sealed partial class FendezaDeviceStore
             return false;
         }
 
-        using var conn = _contextFactory();
-        var target = await FindBySerialAsync(conn, normalizedSerial);
+        using var context = _contextFactory();
+        var target = await FindBySerialAsync(context, normalizedSerial);
 
         if (target is null)
         {
@@ -564,14 +564,14 @@ public sealed partial class FendezaDeviceStore
                 SerialNumber = normalizedSerial,
                 IsConnected = false,
             };
-            conn.FendezaDevices.Add(target);
+            context.FendezaDevices.Add(target);
         }
 
         var normalizedSettings = NormalizeLedSettings(settings);
         target.IsLedEnabled = normalizedSettings.IsLedEnabled;
         target.LedColor = normalizedSettings.LedColorHex;
         target.LedDimmingPercent = normalizedSettings.LedDimmingPercent;
-        await conn.SaveChangesAsync();
+        await context.SaveChangesAsync();
         return true;
     }
 
@@ -588,8 +588,8 @@ public sealed partial class FendezaDeviceStore
             return default;
         }
 
-        using var conn = _contextFactory();
-        var device = await FindBySerialAsync(conn, normalizedSerial);
+        using var context = _contextFactory();
+        var device = await FindBySerialAsync(context, normalizedSerial);
         if (device is null)
         {
             return default;
@@ -620,8 +620,8 @@ public sealed partial class FendezaDeviceStore
             return LedSettings.Default;
         }
 
-        using var conn = _contextFactory();
-        var device = await FindBySerialAsync(conn, normalizedSerial);
+        using var context = _contextFactory();
+        var device = await FindBySerialAsync(context, normalizedSerial);
         if (device is null)
         {
             return LedSettings.Default;
@@ -648,8 +648,8 @@ public sealed partial class FendezaDeviceStore
             return false;
         }
 
-        using var conn = _contextFactory();
-        var device = await FindBySerialAsync(conn, normalizedSerial);
+        using var context = _contextFactory();
+        var device = await FindBySerialAsync(context, normalizedSerial);
         if (device is null)
         {
             return false;
@@ -671,8 +671,8 @@ public sealed partial class FendezaDeviceStore
             return null;
         }
 
-        using var conn = _contextFactory();
-        var device = await FindBySerialAsync(conn, normalizedSerial);
+        using var context = _contextFactory();
+        var device = await FindBySerialAsync(context, normalizedSerial);
         if (device is null)
         {
             return null;
@@ -748,9 +748,9 @@ public sealed partial class FendezaDeviceStore
     /// Returns the best row for the serial and marks the other rows with that serial for removal
     /// after merging them in. The removals persist only if the caller later saves this context.
     /// </summary>
-    private static async Task<FendezaDevice?> FindBySerialAsync(FendezaAppContext conn, string serialNumber)
+    private static async Task<FendezaDevice?> FindBySerialAsync(FendezaAppContext context, string serialNumber)
     {
-        var matches = (await conn.FendezaDevices.ToListAsync())
+        var matches = (await context.FendezaDevices.ToListAsync())
             .Where(d => string.Equals(d.SerialNumber, serialNumber, StringComparison.Ordinal))
             .ToList();
 
@@ -768,7 +768,7 @@ public sealed partial class FendezaDeviceStore
             }
 
             MergeDuplicateDeviceData(primary, duplicate);
-            conn.FendezaDevices.Remove(duplicate);
+            context.FendezaDevices.Remove(duplicate);
         }
 
         return primary;
@@ -781,7 +781,7 @@ public sealed partial class FendezaDeviceStore
     /// </summary>
     private static IReadOnlyList<FendezaDevice> CollapseDuplicateSerialDevices(IEnumerable<FendezaDevice> devices)
     {
-        var resultsByKey = new List<FendezaDevice>();
+        var results = new List<FendezaDevice>();
         var serialIndex = new Dictionary<string, FendezaDevice>(StringComparer.OrdinalIgnoreCase);
 
         foreach (var device in devices)
@@ -790,7 +790,7 @@ public sealed partial class FendezaDeviceStore
             if (normalizedSerial is null)
             {
                 // Rows without a serial are passed through unmerged.
-                resultsByKey.Add(CloneDevice(device));
+                results.Add(CloneDevice(device));
                 continue;
             }
 
@@ -799,7 +799,7 @@ public sealed partial class FendezaDeviceStore
                 var clone = CloneDevice(device);
                 clone.SerialNumber = normalizedSerial;
                 serialIndex[normalizedSerial] = clone;
-                resultsByKey.Add(clone);
+                results.Add(clone);
                 continue;
             }
 
@@ -807,7 +807,7 @@ public sealed partial class FendezaDeviceStore
             MergeDuplicateDeviceData(existing, device);
         }
 
-        return resultsByKey;
+        return results;
     }
 
     private static FendezaDevice SelectPrimaryDevice(IReadOnlyList<FendezaDevice> devices, string serialNumber)
@@ -953,7 +953,7 @@ public sealed partial class FendezaDeviceStore
     }
 
     private static FendezaDevice ReplaceTrackedDevice(
-        FendezaAppContext conn,
+        FendezaAppContext context,
         List<FendezaDevice> devices,
         FendezaDevice source,
         string newId)
@@ -963,8 +963,8 @@ public sealed partial class FendezaDeviceStore
         var replacement = CloneDevice(source);
         replacement.Id = newId;
 
-        conn.FendezaDevices.Add(replacement);
-        conn.FendezaDevices.Remove(source);
+        context.FendezaDevices.Add(replacement);
+        context.FendezaDevices.Remove(source);
 
         // The caller's list is kept in step so later lookups find the copy instead of the deleted
         // row.
