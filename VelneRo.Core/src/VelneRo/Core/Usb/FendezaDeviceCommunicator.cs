@@ -19,10 +19,10 @@ public static partial class FendezaDeviceCommunicator
     public static async Task<string> GetSerialNumberAsync(DeviceInformation deviceInfo)
     {
         if (!deviceInfo.Properties.TryGetValue("System.Devices.ContainerId", out var containerId) ||
-            containerId is not Guid bulletproofId) {
+            containerId is not Guid containerGuid) {
             return string.Empty;
         }
-        return await GetSerialNumberAsync(bulletproofId);
+        return await GetSerialNumberAsync(containerGuid);
     }
 
     /// <summary>
