@@ -18,7 +18,7 @@ internal struct DeviceIdentifier
     {
         return $"serial:{serialNumber}," +
                $"version:{deviceVersion}," +
-               $"container:{containerId.ToString()}," +
+               $"container:{containerId}," +
                $"hid:{hidDeviceId}," +
                $"accel:{accelDeviceId}";
     }

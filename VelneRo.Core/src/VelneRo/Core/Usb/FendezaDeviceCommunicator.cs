@@ -266,8 +266,7 @@ public static partial class FendezaDeviceCommunicator
             return null;
         }
 
-        connectedDevice = await deviceController.ConnectToDevice(device.Value);
-        return connectedDevice;
+        return await deviceController.ConnectToDevice(device.Value);
     }
 
 }

@@ -111,8 +111,7 @@ namespace VelneRo.Core.Usb {
                 return null;
             }
 
-            var value = await waitTask.ConfigureAwait(false);
-            return value;
+            return await waitTask.ConfigureAwait(false);
         }
 
         public async Task<AccelerometerSample?> WaitForAccelerometerSampleAsync(string serialNumber, TimeSpan timeout) {
@@ -142,8 +141,7 @@ namespace VelneRo.Core.Usb {
 
             // This await can throw when Detach cancels the source; here that is reported as null.
             try {
-                var value = await waitTask.ConfigureAwait(false);
-                return value;
+                return await waitTask.ConfigureAwait(false);
             }
             catch (Exception) {
                 return null;

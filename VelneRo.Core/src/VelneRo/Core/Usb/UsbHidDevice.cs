@@ -148,7 +148,5 @@ internal class UsbHidDevice
 
             await _hidDevice.SendOutputReportAsync(reportDfu);
         }
-
-        return;
     }
 }
