@@ -253,7 +253,7 @@ public sealed partial class HelpView : Page
         stack.Children.Add(new TextBlock
         {
             Text = $"{license.Name} {license.Version}",
-            FontWeight = new FontWeight { Weight = 600 },
+            FontWeight = Microsoft.UI.Text.FontWeights.SemiBold,
             TextWrapping = TextWrapping.Wrap
         });
 
